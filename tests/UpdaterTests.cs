@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Xunit;
@@ -59,14 +60,14 @@ namespace TelraVan.Tests
         public void UnreachableFeedReportsAndLogsTheError()
         {
             string logPath = Path.Combine(Path.GetTempPath(), "Wellarex.log");
-            long logLength = File.Exists(logPath) ? new FileInfo(logPath).Length : 0;
+            int loggedBefore = File.Exists(logPath) ? File.ReadAllLines(logPath).Length : 0;
 
             UpdateInfoEventArgs info = CheckForUpdate("http://127.0.0.1:" + TestServer.FreePort() + "/update.xml");
 
             Assert.NotEqual("", info.error);
             Assert.False(info.isUpdateAvailable);
-            string logged = File.ReadAllText(logPath).Substring((int) logLength);
-            Assert.Contains("Exception occurred during fetching update details. " + info.error, logged);
+            Assert.Contains(File.ReadAllLines(logPath).Skip(loggedBefore),
+                line => line.EndsWith(" Exception occurred during fetching update details. " + info.error));
         }
     }
 }
