@@ -59,7 +59,15 @@ namespace TelraVan
         
         private static void backgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {                        
-            updateInfoEvent(sender, args);
+            if (e.Error != null)
+            {
+                Logger.getInstance().log("Exception occurred during checking for update. " + e.Error.Message);
+                args.error = e.Error.Message;
+            }
+            if (updateInfoEvent != null)
+            {
+                updateInfoEvent(sender, args);
+            }
         }
 
         private static void BackgroundWorkerDoWork(object sender, DoWorkEventArgs e)
@@ -70,6 +78,8 @@ namespace TelraVan
         private static void checkNewVersionAvailable()
         {
             args = new UpdateInfoEventArgs();
+            latestVersion = null;
+            downloadURL = null;
 
             WebRequest webRequest = WebRequest.Create(xmlUrl);
             webRequest.CachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
@@ -89,7 +99,7 @@ namespace TelraVan
                     XmlNode latestVersionNode = myXmlNode.SelectSingleNode("version");
                     if (latestVersionNode != null)
                     {
-                        latestVersion = new Version(latestVersionNode.InnerText);
+                        Version.TryParse(latestVersionNode.InnerText, out latestVersion);
 
                         if (latestVersion == null)
                         {
@@ -127,7 +137,7 @@ namespace TelraVan
                 return null;
             }
 
-            Stream receiveStream = webResponse.GetResponseStream();
+            using Stream receiveStream = webResponse.GetResponseStream();
             if (receiveStream != null)
             {
                 receivedDocument.Load(receiveStream);
@@ -168,15 +178,16 @@ namespace TelraVan
                     webRequest.Method = httpWebRequestMethod;
                     webRequest.AllowAutoRedirect = false;
 
-                    HttpWebResponse response = (HttpWebResponse) webRequest.GetResponse();
+                    using HttpWebResponse response = (HttpWebResponse) webRequest.GetResponse();
 
                     if (response.StatusCode.Equals(HttpStatusCode.Found) ||
                         response.StatusCode.Equals(HttpStatusCode.MovedPermanently) ||
-                        response.StatusCode.Equals(HttpStatusCode.MovedPermanently))
+                        response.StatusCode.Equals(HttpStatusCode.SeeOther) ||
+                        response.StatusCode.Equals(HttpStatusCode.TemporaryRedirect))
                     {
                         if (response.Headers["Location"] != null)
                         {
-                            result = GetFileName(response.Headers["Location"]);
+                            result = GetFileName(new Uri(uri, response.Headers["Location"]).AbsoluteUri);
                             return result;
                         }
                     }
@@ -243,7 +254,7 @@ namespace TelraVan
 
         private void OnDownloadComplete(object sender, AsyncCompletedEventArgs e)
         {
-            if (!e.Cancelled)
+            if (!e.Cancelled && e.Error == null)
             {
                 var proc = new Process
                 {

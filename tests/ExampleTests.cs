@@ -69,7 +69,12 @@ namespace TelraVan.Tests
             {
                 if (context.Request.Url.AbsolutePath == "/download")
                 {
-                    context.Response.Redirect(context.Request.Url.GetLeftPart(UriPartial.Authority) + "/files/latest");
+                    context.Response.Redirect(context.Request.Url.GetLeftPart(UriPartial.Authority) + "/files/moved");
+                    return;
+                }
+                if (context.Request.Url.AbsolutePath == "/files/moved")
+                {
+                    context.Response.Redirect("latest");
                     return;
                 }
                 context.Response.AddHeader("Content-Disposition", "attachment; filename=\"Named Setup.msi\"");
@@ -106,10 +111,33 @@ namespace TelraVan.Tests
             }
             Assert.NotNull(line);
             example.StandardInput.WriteLine();
-            Assert.True(bodySent.WaitOne(TimeSpan.FromSeconds(30)));
+            AssertGoesOnWithoutOpening(example, bodySent, "\n");
+        }
+
+        [Fact]
+        public void FailedDownloadKeepsInstallerClosedAndAppRunning()
+        {
+            ManualResetEvent bodyBroken = new ManualResetEvent(false);
+            using TestServer server = Serve("Setup.msi", context =>
+            {
+                context.Response.ContentLength64 = 100000;
+                if (context.Request.HttpMethod == "GET")
+                {
+                    context.Response.OutputStream.Write(new byte[10000]);
+                    context.Response.Abort();
+                    bodyBroken.Set();
+                }
+            });
+
+            AssertGoesOnWithoutOpening(StartExample(server, out _), bodyBroken, "\n\n");
+        }
+
+        private static void AssertGoesOnWithoutOpening(Process example, ManualResetEvent bodyEnded, string enters)
+        {
+            Assert.True(bodyEnded.WaitOne(TimeSpan.FromSeconds(30)));
             Thread.Sleep(3000);
             Assert.False(example.HasExited);
-            example.StandardInput.WriteLine();
+            example.StandardInput.Write(enters);
 
             Assert.DoesNotContain("xdg-open", WaitForEnd(example));
         }
