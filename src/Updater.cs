@@ -83,10 +83,9 @@ namespace TelraVan
 
             WebRequest webRequest = WebRequest.Create(xmlUrl);
             webRequest.CachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
-            WebResponse webResponse;
             XmlDocument receivedDocument = new XmlDocument();
 
-            webResponse = getVersionInfoStream(webRequest, receivedDocument);
+            WebResponse webResponse = getVersionInfoStream(webRequest, receivedDocument);
             if (webResponse == null)
             {
                 return;
@@ -187,8 +186,7 @@ namespace TelraVan
                     {
                         if (response.Headers["Location"] != null)
                         {
-                            result = GetFileName(new Uri(uri, response.Headers["Location"]).AbsoluteUri);
-                            return result;
+                            return GetFileName(new Uri(uri, response.Headers["Location"]).AbsoluteUri);
                         }
                     }
 
